@@ -1,0 +1,317 @@
+using Dravavan.TerminalConsultaServer.Dao.SQLite;
+using Dravavan.TerminalConsultaServer.Model;
+using System;
+using System.Collections.Generic;
+using System.Data;
+
+namespace Dravavan.TerminalConsultaServer.Dao
+{
+    /// <summary>
+    /// Data access for tabs (comanda) and for the product and item lookups used when filling one.
+    /// Each instance owns one connector. Every method clears the parameter list before binding its
+    /// own values.
+    /// </summary>
+    public class ComandaDao
+    {
+        private SQLiteConnector sqlServerConnector;
+
+        public ComandaDao()
+        {
+            sqlServerConnector = new SQLiteConnector();
+        }
+
+        /// <summary>
+        /// Lists tabs filtered by number and description. An empty NumeroComanda matches every
+        /// number, because the CASE then compares each row with itself. Any other number must match
+        /// exactly. The description is a substring match, so an empty one matches any non-null
+        /// description. Rows whose description is NULL never match.
+        /// </summary>
+        public List<ComandaModel> ComandaGetLista(ComandaModel comanda)
+        {
+            List<ComandaModel> listaComanda = new List<ComandaModel>();
+
+            string sql = @"
+        SELECT 
+            id_comanda,
+            descricao_comanda,
+            numero_comanda, 
+            ativo,
+            aberta
+        FROM 
+            comanda
+        WHERE numero_comanda = (CASE WHEN @numero = '' THEN numero_comanda ELSE @numero END) AND
+descricao_comanda  LIKE '%' || @descricao || '%'
+        ORDER BY numero_comanda;";
+
+            try
+            {
+                sqlServerConnector.LimparParametros();
+                sqlServerConnector.ComandoAdicionarParametro("@descricao", comanda.DescricaoComanda);
+                sqlServerConnector.ComandoAdicionarParametro("@numero", comanda.NumeroComanda);
+
+                sqlServerConnector.OpenSqlConnection();
+                DataTable dt = sqlServerConnector.ExecutarConsulta(sql, CommandType.Text);
+
+                foreach (DataRow row in dt.Rows)
+                {
+                    listaComanda.Add(new ComandaModel
+                    {
+                        IdComanda = Convert.ToInt32(row["id_comanda"]),
+                        DescricaoComanda = row["descricao_comanda"].ToString(),
+                        NumeroComanda = row["numero_comanda"].ToString(),
+                        Ativo = Convert.ToInt32(row["ativo"]),
+                        Aberta = Convert.ToInt32(row["aberta"])
+                    });
+                }
+                sqlServerConnector.CloseSqlConnection();
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+            return listaComanda;
+        }
+
+        /// <summary>
+        /// Inserts when IdComanda is 0 and updates otherwise. Returns "ins_ok|&lt;new id&gt;",
+        /// "upd_ok|&lt;id&gt;", the duplicate-number message, or "erro|&lt;exception message&gt;";
+        /// it does not throw.
+        /// </summary>
+        public string ComandaManter(ComandaModel comanda)
+        {
+            string retorno = string.Empty;
+
+            try
+            {
+                sqlServerConnector.OpenSqlConnection();
+                sqlServerConnector.BeginTran();
+
+                if (comanda.IdComanda == 0)
+                {
+                    // 🔹 Verificar se já existe número de comanda
+                    sqlServerConnector.LimparParametros();
+                    sqlServerConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
+
+                    string sqlVerifica = "SELECT * FROM comanda WHERE numero_comanda = @numero_comanda";
+                    DataTable dtVerifica = sqlServerConnector.ExecutarConsulta(sqlVerifica, CommandType.Text);
+
+                    // The transaction is rolled back before the early return, and the finally
+                    // block still closes the connection.
+                    if (dtVerifica.Rows.Count > 0)
+                    {
+                        retorno = "NUMERO DE COMANDA JÁ ESTÁ SENDO UTILIZADO";
+                        sqlServerConnector.RollbackTran();
+                        return retorno;
+                    }
+
+                    // 🔹 Inserir comanda nova e obter o id gerado
+                    sqlServerConnector.LimparParametros();
+                    sqlServerConnector.ComandoAdicionarParametro("@descricao_comanda", comanda.DescricaoComanda);
+                    sqlServerConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
+                    sqlServerConnector.ComandoAdicionarParametro("@ativo", comanda.Ativo);
+                    // A new tab always starts closed (aberta = 0), whatever the model holds.
+                    sqlServerConnector.ComandoAdicionarParametro("@aberta", 0);
+
+                    string sqlInsert = @"
+                INSERT INTO comanda (descricao_comanda, numero_comanda, ativo, aberta)
+                VALUES (@descricao_comanda, @numero_comanda, @ativo, @aberta);
+
+                SELECT last_insert_rowid();";
+
+                    // last_insert_rowid() runs in the same batch and on the same connection as the
+                    // INSERT, so it yields this row's id, giving e.g. "ins_ok|42".
+                    string idComanda = sqlServerConnector.ExecutarComando(sqlInsert, CommandType.Text);
+
+                    retorno = "ins_ok|" + idComanda;
+                }
+                else
+                {
+                    // 🔹 Atualizar comanda existente
+                    sqlServerConnector.LimparParametros();
+                    sqlServerConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
+                    sqlServerConnector.ComandoAdicionarParametro("@id_comanda", comanda.IdComanda);
+
+                    // Leaving out the tab's own id lets it keep its current number. Only another
+                    // tab with the same number blocks the update.
+                    string sqlVerifica = "SELECT * FROM comanda WHERE numero_comanda = @numero_comanda AND id_comanda <> @id_comanda";
+                    DataTable dtVerifica = sqlServerConnector.ExecutarConsulta(sqlVerifica, CommandType.Text);
+
+                    if (dtVerifica.Rows.Count > 0)
+                    {
+                        retorno = "NUMERO DE COMANDA JÁ ESTÁ SENDO UTILIZADO";
+                        sqlServerConnector.RollbackTran();
+                        return retorno;
+                    }
+
+                    sqlServerConnector.LimparParametros();
+                    sqlServerConnector.ComandoAdicionarParametro("@descricao_comanda", comanda.DescricaoComanda);
+                    sqlServerConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
+                    sqlServerConnector.ComandoAdicionarParametro("@ativo", comanda.Ativo);
+                    sqlServerConnector.ComandoAdicionarParametro("@id_comanda", comanda.IdComanda);
+
+                    // aberta is not in the SET list, so the open or closed state stays as stored.
+                    string sqlUpdate = @"
+                UPDATE comanda
+                SET descricao_comanda = @descricao_comanda,
+                    numero_comanda = @numero_comanda,
+                    ativo = @ativo
+                WHERE id_comanda = @id_comanda;";
+
+                    sqlServerConnector.ExecutarComando(sqlUpdate, CommandType.Text);
+
+                    retorno = $"upd_ok|{comanda.IdComanda}";
+                }
+
+                sqlServerConnector.CommitTran();
+            }
+            catch (Exception ex)
+            {
+                sqlServerConnector.RollbackTran();
+                retorno = "erro|" + ex.Message;
+            }
+            finally
+            {
+                sqlServerConnector.CloseSqlConnection();
+            }
+
+            return retorno;
+        }
+
+        /// <summary>
+        /// Runs the item stored procedure with the product id, its sale price and the quantity. The
+        /// item is always sent as not cancelled. Returns whatever string the connector gives back.
+        /// </summary>
+        public string ComandaProdutoManter(OperacaoComandaModel comanda, ItemOperacaoComandaModel itemComanda)
+        {
+            string retorno = string.Empty;
+
+            try
+            {
+                sqlServerConnector.LimparParametros();
+                sqlServerConnector.ComandoAdicionarParametro("@id_produto", itemComanda.Produto.IdProduto);
+                sqlServerConnector.ComandoAdicionarParametro("@preco_venda", itemComanda.Produto.PrecoVenda);
+                sqlServerConnector.ComandoAdicionarParametro("@quantidade", itemComanda.Quantidade);
+                sqlServerConnector.ComandoAdicionarParametro("@cancelado", 0);
+
+                sqlServerConnector.OpenSqlConnection();
+                retorno = sqlServerConnector.ExecutarComando("usp_item_comanda_manter", CommandType.StoredProcedure);
+
+                sqlServerConnector.CloseSqlConnection();
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+
+            return retorno;
+        }
+
+        /// <summary>
+        /// Finds a product by barcode (EAN), joined with its unit of measure. Throws "PRODUTO NÃO
+        /// ENCONTRADO." when nothing matches.
+        /// </summary>
+        public ProdutoModel GetProduto(string codigo)
+        {
+            ProdutoModel produto = new ProdutoModel();
+
+            string sql = @"
+        SELECT DISTINCT
+            t1.id_produto,
+            t2.ean AS codigo,
+            t1.descricao_produto,
+            t1.preco_venda,
+            t1.produto_balanca,
+            t3.sigla
+        FROM 
+            produto t1
+        INNER JOIN 
+            produto_ean t2 ON t1.id_produto = t2.id_produto
+        INNER JOIN 
+            unidade_medida t3 ON t1.id_unidade_medida = t3.id_unidade_medida
+        WHERE 
+            t2.ean = @codigo;
+    ";
+
+            try
+            {
+                sqlServerConnector.LimparParametros();
+                sqlServerConnector.ComandoAdicionarParametro("@codigo", codigo);
+
+                sqlServerConnector.OpenSqlConnection();
+                DataTable dt = sqlServerConnector.ExecutarConsulta(sql, CommandType.Text);
+
+                // Only the first row is read. If one barcode yields several rows, which comes
+                // first is not fixed, because the query has no ORDER BY.
+                if (dt.Rows.Count > 0)
+                {
+                    produto = new ProdutoModel
+                    {
+                        IdProduto = Convert.ToInt32(dt.Rows[0]["id_produto"]),
+                        CodigoProduto = dt.Rows[0]["codigo"].ToString(),
+                        NomeProduto = dt.Rows[0]["descricao_produto"].ToString(),
+                        PrecoVenda = Convert.ToDecimal(dt.Rows[0]["preco_venda"]),
+                        ProdutoBalanca = Convert.ToInt32(dt.Rows[0]["produto_balanca"]),
+                        SiglaUnidadeMedida = dt.Rows[0]["sigla"].ToString()
+                    };
+                }
+                else
+                {
+                    throw new Exception("PRODUTO NÃO ENCONTRADO.");
+                }
+
+                sqlServerConnector.CloseSqlConnection();
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+
+            return produto;
+        }
+
+        /// <summary>
+        /// Items are appended to the list already on the given model and existing entries are kept,
+        /// so calling twice adds every row twice. The procedure gets no parameters.
+        /// </summary>
+        public OperacaoComandaModel ComandaGetListaItens(OperacaoComandaModel comanda)
+        {
+            try
+            {
+                sqlServerConnector.LimparParametros();
+                sqlServerConnector.OpenSqlConnection();
+
+                DataTable dt = sqlServerConnector.ExecutarConsulta("usp_comanda_lista_produto_selecionar", CommandType.StoredProcedure);
+                foreach (DataRow row in dt.Rows)
+                {
+                    var item = new ItemOperacaoComandaModel
+                    {
+                        Produto = new ProdutoModel
+                        {
+                            IdProduto = Convert.ToInt32(row["id_produto"]),
+                            NomeProduto = row["descricao_produto"].ToString(),
+                            PrecoVenda = Convert.ToDecimal(row["preco_venda"])
+                        },
+                        Operador = new OperadorModel
+                        {
+                            IdOperador = Convert.ToInt32(row["id_operador"]),
+                            NomeOperador = row["nome_operador"].ToString()
+                        },
+                        Sequencia = Convert.ToInt32(row["sequencia"]),
+                        Quantidade = Convert.ToDecimal(row["quantidade"]),
+                        ValorTotal = Convert.ToDecimal(row["valor_total"])
+                    };
+
+                    comanda.ListaItenComanda.Add(item);
+                }
+
+                sqlServerConnector.CloseSqlConnection();
+            }
+            catch (Exception)
+            {
+                throw;
+            }
+
+            return comanda;
+        }
+    }
+}
