@@ -1,0 +1,21 @@
+// Stand-in for MaterialDesignThemes: the hint that MaterialDesignFloatingHintTextBox shows as the field's label.
+using System.Windows;
+
+namespace MaterialDesignThemes.Wpf
+{
+    public static class HintAssist
+    {
+        public static readonly DependencyProperty HintProperty = DependencyProperty.RegisterAttached(
+            "Hint", typeof(object), typeof(HintAssist), new PropertyMetadata(null));
+
+        public static object GetHint(DependencyObject element)
+        {
+            return element.GetValue(HintProperty);
+        }
+
+        public static void SetHint(DependencyObject element, object value)
+        {
+            element.SetValue(HintProperty, value);
+        }
+    }
+}
