@@ -282,6 +282,7 @@ namespace Dravavan.TerminalConsultaServer.View
 
         private void buttonRefresh_Click(object sender, RoutedEventArgs e)
         {
+            CarregarListaTerminais();
         }
 
 

@@ -197,7 +197,7 @@ namespace Dravavan.TerminalConsultaServer.View
         }
         private void buttonRefresh_Click(object sender, RoutedEventArgs e)
         {
-
+            CarregarListaComanda();
         }
 
         private void buttonSalvar_Click(object sender, RoutedEventArgs e)

@@ -213,7 +213,7 @@ namespace Dravavan.TerminalConsultaServer.View
         }
         private void buttonRefresh_Click(object sender, RoutedEventArgs e)
         {
-
+            CarregarListaOperadore();
         }
         private void buttonSalvar_Click(object sender, RoutedEventArgs e)
         {
