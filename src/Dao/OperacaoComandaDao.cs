@@ -332,6 +332,7 @@ namespace Dravavan.TerminalConsultaServer.Dao
                             EnderecoIp = row["endereco_ip"].ToString(),
                             Descricao = row["descricao_terminal"].ToString()
                         },
+                        DataHoraAbertura = Convert.ToDateTime(row["data_hora_abertura"]),
                         DataHoraUltimaAlteracao = Convert.ToDateTime(row["data_hora_ultima_alteracao"]),
                         OperadorUltimaAlteracao = new OperadorModel
                         {
