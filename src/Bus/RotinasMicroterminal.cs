@@ -97,19 +97,23 @@ namespace Dravavan.TerminalConsultaServer.Bus
                     {
                         try
                         {
-                            // Each Read returns whatever bytes have arrived. A keypress is handled
-                            // as a one-character chunk, while a scale reply has several characters
-                            // and is told apart by its length in ServerCompareRx.
+                            // Each Read returns whatever bytes have arrived. Keys are handled one
+                            // character at a time, while a scale reply is told apart by its leading
+                            // STX in ServerCompareRx.
                             var bytesRead = clientStream.Read(bytes, 0, bytes.Length);
+                            // Zero bytes means the terminal closed its connection.
+                            if (bytesRead == 0)
+                                break;
                             rx = Encoding.ASCII.GetString(bytes, 0, bytesRead);
                             ServerCompareRx(rx);
                         }
                         catch (Exception)
                         {
                             // A read failure ends this terminal's thread.
-                            return;
+                            break;
                         }
                     }
+                    Microterminal.Close();
                 }
             }
             catch (Exception erro)
@@ -132,9 +136,9 @@ namespace Dravavan.TerminalConsultaServer.Bus
                 clientStream.Write(outStream, 0, outStream.Length);
                 clientStream.Flush();
             }
-            catch (Exception)
+            catch (Exception erro)
             {
-                MessageBox.Show("Erro de comunicação com o terminal: " + Microterminal.GetStream().ToString());
+                MessageBox.Show("Erro de comunicação com o terminal: " + erro.Message);
             }
         }
         /// <summary>
@@ -181,12 +185,12 @@ namespace Dravavan.TerminalConsultaServer.Bus
                     }
                     // Non-numeric input makes Convert throw, and Single throws on zero or several
                     // matches. Each of these shows the invalid-code message in the catch.
-                    Operador = new OperadorModel
-                    {
-                        IdOperador = Convert.ToInt32(dados)
-                    };
                     try
                     {
+                        Operador = new OperadorModel
+                        {
+                            IdOperador = Convert.ToInt32(dados)
+                        };
                         OperadorModel sOperador = new OperadorDao().OperadorGetLista(Operador).Single();
                         Operador = sOperador;
                         // rx is cleared before the chained call, so the same Enter is not taken as
@@ -631,7 +635,7 @@ namespace Dravavan.TerminalConsultaServer.Bus
                                 ServerSend("PRODUTO ! :(");
                                 Thread.Sleep(1000);
                                 ServerSend(cmd.ApagaTela());
-                                ServerSend(Comanda.DescricaoComanda);
+                                ServerSend(OperacaoComanda.Comanda.DescricaoComanda);
                             }
                         }
                     }
@@ -666,6 +670,9 @@ namespace Dravavan.TerminalConsultaServer.Bus
                             ServerSend(cmd.ApagaTela());
                             ServerSend(Produto.IdProduto + " - " + Produto.NomeProduto);
                             break;
+                        default:
+                            // Anything else, such as a late scale reply, leaves the choice waiting.
+                            return;
                     }
                     ServerCompareRotina(Rotina);
                     break;
@@ -738,10 +745,21 @@ namespace Dravavan.TerminalConsultaServer.Bus
 
                 Int32 iLenght = rx.Length;
 
+                // Keys that arrive together in one read are handled one at a time.
+                if (rx.Length > 1 && rx[0] != '\x0002')
+                {
+                    foreach (char tecla in sRx)
+                    {
+                        rx = tecla.ToString();
+                        ServerCompareRx(rx);
+                    }
+                    return;
+                }
+
                 if (rx.Length > 1)
                 {
                     dados += rx;
-                    // A chunk longer than one character is taken as a scale reading. STX is
+                    // A chunk that starts with STX is taken as a scale reading. STX is
                     // removed and the first five characters of the accumulated input are read as
                     // grams. For example, "\x0200350" with empty input gives 00350 / 1000 = 0.35.
                     // Fewer than five characters throws and ends in the catch below, which resets
