@@ -67,6 +67,7 @@ descricao_comanda  LIKE '%' || @descricao || '%'
             }
             catch (Exception)
             {
+                sqlServerConnector.CloseSqlConnection();
                 throw;
             }
             return listaComanda;
@@ -178,8 +179,9 @@ descricao_comanda  LIKE '%' || @descricao || '%'
         }
 
         /// <summary>
-        /// Runs the item stored procedure with the product id, its sale price and the quantity. The
-        /// item is always sent as not cancelled. Returns whatever string the connector gives back.
+        /// Runs the item stored procedure with the session id, the product id, its sale price, the
+        /// quantity and the operator. The item is always sent as not cancelled. Returns whatever
+        /// string the connector gives back.
         /// </summary>
         public string ComandaProdutoManter(OperacaoComandaModel comanda, ItemOperacaoComandaModel itemComanda)
         {
@@ -192,6 +194,8 @@ descricao_comanda  LIKE '%' || @descricao || '%'
                 sqlServerConnector.ComandoAdicionarParametro("@preco_venda", itemComanda.Produto.PrecoVenda);
                 sqlServerConnector.ComandoAdicionarParametro("@quantidade", itemComanda.Quantidade);
                 sqlServerConnector.ComandoAdicionarParametro("@cancelado", 0);
+                sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", comanda.IdOperacaoComanda);
+                sqlServerConnector.ComandoAdicionarParametro("@id_operador", itemComanda.Operador.IdOperador);
 
                 sqlServerConnector.OpenSqlConnection();
                 retorno = sqlServerConnector.ExecutarComando("usp_item_comanda_manter", CommandType.StoredProcedure);
@@ -200,6 +204,7 @@ descricao_comanda  LIKE '%' || @descricao || '%'
             }
             catch (Exception)
             {
+                sqlServerConnector.CloseSqlConnection();
                 throw;
             }
 
@@ -263,6 +268,7 @@ descricao_comanda  LIKE '%' || @descricao || '%'
             }
             catch (Exception)
             {
+                sqlServerConnector.CloseSqlConnection();
                 throw;
             }
 
@@ -271,16 +277,36 @@ descricao_comanda  LIKE '%' || @descricao || '%'
 
         /// <summary>
         /// Items are appended to the list already on the given model and existing entries are kept,
-        /// so calling twice adds every row twice. The procedure gets no parameters.
+        /// so calling twice adds every row twice. Only the given session's items are read.
         /// </summary>
         public OperacaoComandaModel ComandaGetListaItens(OperacaoComandaModel comanda)
         {
             try
             {
                 sqlServerConnector.LimparParametros();
+                sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", comanda.IdOperacaoComanda);
                 sqlServerConnector.OpenSqlConnection();
 
-                DataTable dt = sqlServerConnector.ExecutarConsulta("usp_comanda_lista_produto_selecionar", CommandType.StoredProcedure);
+                string sql = @"
+        SELECT
+            t1.id_produto,
+            t1.produto AS descricao_produto,
+            t1.preco_venda,
+            t1.id_operador,
+            t2.nome_operador,
+            t1.sequencia,
+            t1.quantidade,
+            t1.valor_total
+        FROM
+            item_operacao_comanda t1
+        INNER JOIN
+            operador_comanda t2 ON t1.id_operador = t2.id_operador
+        WHERE
+            t1.id_operacao_comanda = @id_operacao_comanda
+        ORDER BY
+            t1.sequencia;";
+
+                DataTable dt = sqlServerConnector.ExecutarConsulta(sql, CommandType.Text);
                 foreach (DataRow row in dt.Rows)
                 {
                     var item = new ItemOperacaoComandaModel
@@ -308,6 +334,7 @@ descricao_comanda  LIKE '%' || @descricao || '%'
             }
             catch (Exception)
             {
+                sqlServerConnector.CloseSqlConnection();
                 throw;
             }
 

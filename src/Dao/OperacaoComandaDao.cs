@@ -191,16 +191,14 @@ namespace Dravavan.TerminalConsultaServer.Dao
                         sql = @"
                             UPDATE item_operacao_comanda
                             SET cancelado = @cancelado
-                            WHERE id_operacao_comanda = @id_operacao_comanda AND id_produto = @id_produto;";
+                            WHERE id_operacao_comanda = @id_operacao_comanda AND id_item_comanda = @id_item_comanda;";
 
-                        // The filter is by session and product, not by item id, so every item of
-                        // that product in the session gets the same flag.
                         sqlServerConnector.LimparParametros();
                         // Cancelado is bound as an integer. The recalculation below counts only
                         // rows with cancelado = 0.
                         sqlServerConnector.ComandoAdicionarParametro("@cancelado", Convert.ToInt32(itemOperacaoComanda.Cancelado));
                         sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", itemOperacaoComanda.OperacaoComanda.IdOperacaoComanda);
-                        sqlServerConnector.ComandoAdicionarParametro("@id_produto", itemOperacaoComanda.Produto.IdProduto);
+                        sqlServerConnector.ComandoAdicionarParametro("@id_item_comanda", itemOperacaoComanda.IdItemOperacaoComanda);
 
                         retorno = sqlServerConnector.ExecutarComando(sql, CommandType.Text);
                         retorno = $"upd_ok|{itemOperacaoComanda.IdItemOperacaoComanda}";
@@ -228,7 +226,7 @@ namespace Dravavan.TerminalConsultaServer.Dao
                     sqlServerConnector.LimparParametros();
                     sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", itemOperacaoComanda.OperacaoComanda.IdOperacaoComanda);
 
-                    retorno = $"ins_ok|{sqlServerConnector.ExecutarComando(sqlAtualizaComanda, CommandType.Text)}";
+                    sqlServerConnector.ExecutarComando(sqlAtualizaComanda, CommandType.Text);
 
                     sqlServerConnector.CommitTran();
 
@@ -346,6 +344,7 @@ namespace Dravavan.TerminalConsultaServer.Dao
             }
             catch (Exception)
             {
+                sqlServerConnector.CloseSqlConnection();
                 throw;
             }
 
@@ -463,6 +462,8 @@ namespace Dravavan.TerminalConsultaServer.Dao
             }
             catch (Exception e)
             {
+                sqlServerConnector.RollbackTran();
+                sqlServerConnector.CloseSqlConnection();
                 mensagemRetorno = $"Erro ao limpar comanda: {e.Message}";
             }
 

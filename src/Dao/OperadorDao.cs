@@ -122,7 +122,7 @@ namespace Dravavan.TerminalConsultaServer.Dao
             }
             catch (Exception)
             {
-
+                sqLiteConnector.CloseSqlConnection();
                 throw;
             }
 

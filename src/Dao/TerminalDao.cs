@@ -152,7 +152,19 @@ namespace Dravavan.TerminalConsultaServer.Dao
 
                 sqLiteConnector.OpenSqlConnection();
 
-                DataTable tabelaResultado = sqLiteConnector.ExecutarConsulta("usp_terminal_selecionar", CommandType.StoredProcedure);
+                string scriptSql = @"
+                  SELECT
+                      id_terminal,
+                      endereco_ip,
+                      ativo,
+                      autentica_senha,
+                      descricao
+                  FROM
+                      terminal
+                  WHERE
+                      endereco_ip = @endereco_ip;";
+
+                DataTable tabelaResultado = sqLiteConnector.ExecutarConsulta(scriptSql, CommandType.Text);
 
                 terminalModel = new Model.TerminalModel()
                 {

@@ -48,6 +48,10 @@ namespace Dravavan.TerminalConsultaServer.Tests
             Assert.All(itens, x => Assert.Equal("MARIA", x.Operador.NomeOperador));
             Assert.All(itens, x => Assert.Equal("CAIXA 1", x.Terminal.Descricao));
             Assert.All(itens, x => Assert.Equal("Ativo", x.SituacaoLabel));
+
+            Assert.Equal(new[] { "CERVEJA", "PORCAO" }, new ComandaDao().ComandaGetListaItens(
+                new OperacaoComandaModel { IdOperacaoComanda = operacao.IdOperacaoComanda }).ListaItenComanda.Select(x => x.Produto.NomeProduto));
+            Assert.Empty(new ComandaDao().ComandaGetListaItens(new OperacaoComandaModel { IdOperacaoComanda = operacao.IdOperacaoComanda + 1 }).ListaItenComanda);
         }
 
         [Fact]

@@ -36,6 +36,7 @@ namespace Dravavan.TerminalConsultaServer.Tests
             Assert.Equal(1, terminal.AutenticaSenha);
             Assert.Equal(0, Assert.Single(cadastrados("10.0.0.2")).Ativo);
             Assert.Empty(cadastrados("10.0.0.1"));
+            Assert.Equal("CAIXA 1", new TerminalDao().TerminalGetSingle(new TerminalModel { EnderecoIp = "10.0.0.21" }).Descricao);
         }
 
         [Fact]
@@ -79,14 +80,30 @@ namespace Dravavan.TerminalConsultaServer.Tests
 
             ItemOperacaoComandaModel digitado = Lancar(operacao, "7891000100103", 2, out string resultadoDigitado);
             ItemOperacaoComandaModel pesado = Lancar(operacao, "2000001", 0.350M, out string resultadoPesado);
-            Assert.StartsWith("ins_ok", resultadoDigitado);
-            Assert.StartsWith("ins_ok", resultadoPesado);
+            Assert.Equal("ins_ok|" + digitado.IdItemOperacaoComanda, resultadoDigitado);
+            Assert.Equal("ins_ok|" + pesado.IdItemOperacaoComanda, resultadoPesado);
             Assert.Equal(new[] { 1, 2 }, new[] { digitado.Sequencia, pesado.Sequencia });
 
             // Enter on an empty product code reads the total back as state 6 does.
             OperacaoComandaModel total = new OperacaoComandaDao().OperacaoComandaGetLista(operacao).FirstOrDefault();
             Assert.Equal(15.00M + 20.965M, total.ValorTotal);
             Assert.Equal(2, total.QuantidadeItem);
+        }
+
+        [Fact]
+        public void CancelarItem_SoOItemEscolhidoSaiDoTotal()
+        {
+            CadastrarProduto(1, "101", "CERVEJA", 12.00M, "UN", 0);
+            OperacaoComandaModel operacao = AbrirComanda12(DateTime.Now);
+            Lancar(operacao, "101", 1, out _);
+            ItemOperacaoComandaModel segundo = Lancar(operacao, "101", 2, out _);
+
+            segundo.Cancelado = 1;
+            Assert.Equal("upd_ok|" + segundo.IdItemOperacaoComanda, new OperacaoComandaDao().ItemOperacaoComandaManter(segundo));
+
+            OperacaoComandaModel total = new OperacaoComandaDao().OperacaoComandaGetLista(operacao).Single();
+            Assert.Equal(12.00M, total.ValorTotal);
+            Assert.Equal(1, total.QuantidadeItem);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace Dravavan.TerminalConsultaServer.Dao.SqlServer
         {
             try
             {
-                sqlParameterCollection.Add(new SqlParameter(nomeParametro, valorParametro));
+                sqlParameterCollection.Add(new SqlParameter(nomeParametro, valorParametro ?? DBNull.Value));
             }
             catch (Exception)
             {
@@ -96,7 +96,7 @@ namespace Dravavan.TerminalConsultaServer.Dao.SqlServer
                 {
                     sqlCommand.Transaction = transaction;
                     var resultado = sqlCommand.ExecuteScalar();
-                    return resultado.ToString();
+                    return resultado?.ToString();
 
                 }
                 catch (Exception)
