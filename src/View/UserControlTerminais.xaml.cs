@@ -1,6 +1,7 @@
 using Dravavan.TerminalConsultaServer.Dao;
 using Dravavan.TerminalConsultaServer.Model;
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -103,7 +104,6 @@ namespace Dravavan.TerminalConsultaServer.View
                 switch (RetornoIUD[0])
                 {
                     case "ins_ok":
-                        CarregarListaTerminais();
                         SnackbarFive.MessageQueue.Enqueue("Terminal cadastrado com sucesso !");
                         SnackbarFive.IsActive = true;
 
@@ -111,11 +111,10 @@ namespace Dravavan.TerminalConsultaServer.View
                         // reaches here and keeps the typed values on screen.
                         AlternarTela(1);
                         LimparTela();
+                        CarregarListaTerminais();
                         break;
 
                     case "upd_ok":
-                        CarregarListaTerminais();
-
                         string str = string.Empty;
                         // "inativa" in the second field adds a note that the terminal is inactive.
                         if (RetornoIUD[1] == "inativa")
@@ -135,18 +134,17 @@ namespace Dravavan.TerminalConsultaServer.View
 
                         AlternarTela(1);
                         LimparTela();
+                        CarregarListaTerminais();
                         break;
 
                     case "del_ok":
-                        CarregarListaTerminais();
-
-                        
                         SnackbarFive.MessageQueue.Enqueue("Terminal inativado com sucesso !");
                         SnackbarFive.IsActive = true;
 
 
                         AlternarTela(1);
                         LimparTela();
+                        CarregarListaTerminais();
                         break;
 
                     default:
@@ -184,6 +182,7 @@ namespace Dravavan.TerminalConsultaServer.View
         }
         private void buttonNovoCadastro_Click(object sender, RoutedEventArgs e)
         {
+            LimparTela();
             textBlockTitulo.Text = "Novo cadastro";
             AlternarTela(2);
         }
@@ -263,6 +262,7 @@ namespace Dravavan.TerminalConsultaServer.View
                     msg = new TerminalDao().TerminalManter(terminal).Split('|');
                     if (msg[0] == "upd_ok")
                     {
+                        LimparTela();
                         CarregarListaTerminais();
                         SnackbarFive.MessageQueue.Enqueue("Terminal inativado com sucesso !");
                         SnackbarFive.IsActive = true;
@@ -316,7 +316,7 @@ namespace Dravavan.TerminalConsultaServer.View
 
         private void PasswordBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            if (!Char.IsDigit(Convert.ToChar(e.Text)))
+            if (!e.Text.All(Char.IsDigit))
             {
                 e.Handled = true;
             }

@@ -24,7 +24,7 @@ namespace Dravavan.TerminalConsultaServer.View
         }
         private void ButtonMinimize_Click(object sender, RoutedEventArgs e)
         {
-            WindowState = WindowState.Maximized;
+            WindowState = WindowState.Minimized;
         }
 
         /// <summary>

@@ -85,14 +85,13 @@ namespace Dravavan.TerminalConsultaServer.View
                 switch (resultado[0])
                 {
                     case "ins_ok":
-                        CarregarListaComanda();
                         SnackbarFive.MessageQueue.Enqueue("Comanda cadastrada com sucesso !");
                         SnackbarFive.IsActive = true;
                         AlternarTela(1);
                         LimparTela();
+                        CarregarListaComanda();
                         break;
                     case "upd_ok":
-                        CarregarListaComanda();
                         string mensagem = string.Empty;
 
                         if (resultado[1] == "inativa")
@@ -108,13 +107,14 @@ namespace Dravavan.TerminalConsultaServer.View
                         SnackbarFive.IsActive = true;
                         AlternarTela(1);
                         LimparTela();
+                        CarregarListaComanda();
                         break;
                     case "del_ok":
-                        CarregarListaComanda();
                         SnackbarFive.MessageQueue.Enqueue("Comanda inativada com sucesso !");
                         SnackbarFive.IsActive = true;
                         AlternarTela(1);
                         LimparTela();
+                        CarregarListaComanda();
                         break;
                     default:
                         throw new Exception(string.Format("Erro ao gravar comanda !\n{0}",resultado[0]));
@@ -182,6 +182,7 @@ namespace Dravavan.TerminalConsultaServer.View
 
                     if (resultado[0] == "upd_ok")
                     {
+                        LimparTela();
                         CarregarListaComanda();                       
                         SnackbarFive.MessageQueue.Enqueue("Comanda inativada com sucesso !");
                         SnackbarFive.IsActive = true;
@@ -190,9 +191,9 @@ namespace Dravavan.TerminalConsultaServer.View
                         throw new Exception(resultado[0]);
                 }
             }
-            catch (Exception)
+            catch (Exception erro)
             {
-                MessageBox.Show(string.Format("Erro ao inativar comanda N. {0}!\n\n{1}",comanda.NumeroComanda,resultado[0]));
+                MessageBox.Show(string.Format("Erro ao inativar comanda N. {0}!\n\n{1}",comanda.NumeroComanda,resultado.Length > 0 ? resultado[0] : erro.Message));
             }
         }
         private void buttonRefresh_Click(object sender, RoutedEventArgs e)

@@ -3,6 +3,7 @@ using Dravavan.TerminalConsultaServer.Dao;
 using Dravavan.TerminalConsultaServer.Model;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -87,14 +88,13 @@ namespace Dravavan.TerminalConsultaServer.View
                 switch (resultado[0])
                 {
                     case "ins_ok":
-                        CarregarListaOperadore();
                         SnackbarFive.MessageQueue.Enqueue("Operador cadastrado com sucesso !");
                         SnackbarFive.IsActive = true;
                         AlternarTela(1);
                         LimparTela();
+                        CarregarListaOperadore();
                         break;
                     case "upd_ok":
-                        CarregarListaOperadore();
                         string mensagem = string.Empty;
 
                         mensagem = "Operador atualizado com sucesso !";
@@ -107,13 +107,14 @@ namespace Dravavan.TerminalConsultaServer.View
                         SnackbarFive.IsActive = true;
                         AlternarTela(1);
                         LimparTela();
+                        CarregarListaOperadore();
                         break;
                     case "del_ok":
-                        CarregarListaOperadore();
                         SnackbarFive.MessageQueue.Enqueue("Operador inativado com sucesso !");
                         SnackbarFive.IsActive = true;
                         AlternarTela(1);
                         LimparTela();
+                        CarregarListaOperadore();
                         break;
                     default:
                         throw new Exception(string.Format("Erro ao gravar operador !\n{0}",resultado[0]));
@@ -198,6 +199,7 @@ namespace Dravavan.TerminalConsultaServer.View
                     resultado = new OperadorDao().OperadorManter(operador).Split('|');
                     if (resultado[0] == "upd_ok")
                     {
+                        LimparTela();
                         CarregarListaOperadore();                       
                         SnackbarFive.MessageQueue.Enqueue("Operador inativado com sucesso !");
                         SnackbarFive.IsActive = true;
@@ -206,9 +208,9 @@ namespace Dravavan.TerminalConsultaServer.View
                         throw new Exception(resultado[0]);
                 }
             }
-            catch (Exception)
+            catch (Exception erro)
             {
-                MessageBox.Show(string.Format("Erro ao inativar Operador N. {0}!\n\n{1}",operador.NomeOperador, resultado[0]));
+                MessageBox.Show(string.Format("Erro ao inativar Operador N. {0}!\n\n{1}",operador.NomeOperador, resultado.Length > 0 ? resultado[0] : erro.Message));
             }
         }
         private void buttonRefresh_Click(object sender, RoutedEventArgs e)
@@ -239,7 +241,7 @@ namespace Dravavan.TerminalConsultaServer.View
 
         private void PasswordBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            if (!Char.IsDigit(Convert.ToChar(e.Text)))
+            if (!e.Text.All(Char.IsDigit))
             {
                 e.Handled = true;
             }

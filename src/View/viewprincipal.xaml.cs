@@ -47,8 +47,7 @@ namespace Dravavan.TerminalConsultaServer.View
 
         TcpListener Servidor;
         /// <summary>
-        /// Holds only the most recently accepted client; stopping or closing the server closes just
-        /// this one.
+        /// Holds the most recently accepted client.
         /// </summary>
         TcpClient Microterminal;
         /// <summary>
@@ -56,10 +55,11 @@ namespace Dravavan.TerminalConsultaServer.View
         /// </summary>
         long Id;
         /// <summary>
-        /// Both the listener thread and the timer tick on the UI thread read and write this list.
-        /// The tick replaces the list instance rather than editing it.
+        /// Both the listener thread and the timer tick on the UI thread read and write this list,
+        /// under travaTerminais. The tick replaces the list instance rather than editing it.
         /// </summary>
         List<TerminalModel> listaTerminais;
+        readonly object travaTerminais = new object();
         TerminalModel terminalModel;
 
         /// <summary>
@@ -78,9 +78,12 @@ namespace Dravavan.TerminalConsultaServer.View
         {
             // Items cannot be edited while ItemsSource is set, so the source is detached first.
             listViewTerminais.ItemsSource = null;
-            foreach (TerminalModel terminal in listaTerminais)
+            lock (travaTerminais)
             {
-                listViewTerminais.Items.Add(terminal);
+                foreach (TerminalModel terminal in listaTerminais)
+                {
+                    listViewTerminais.Items.Add(terminal);
+                }
             }
         }
 
@@ -99,7 +102,7 @@ namespace Dravavan.TerminalConsultaServer.View
         {
             DpopularListViewTerminais dpopularViewTerminais = popularListViewTerminais;
             DManipulaButtonIniciaServidor manipulaButton = ManipulaButtonServico;
-            // Runs until the thread is aborted by stop or window close.
+            // Runs until the listener is stopped, or the thread is aborted by stop or window close.
             while (true)
             {
                 try
@@ -151,29 +154,39 @@ namespace Dravavan.TerminalConsultaServer.View
 
                         // Keeps one entry per IP, so a reconnecting terminal replaces its older
                         // entry instead of adding a second one.
-                        if (!listaTerminais.Where(x => x.EnderecoIp == ipTerminalConectado).Any())
+                        lock (travaTerminais)
                         {
-                            //Terminal ainda não cadastrado
-                            listaTerminais.Add(terminalModel);
-                        }
-                        else
-                        {
-                            //Terminal cadastrado
+                            if (!listaTerminais.Where(x => x.EnderecoIp == ipTerminalConectado).Any())
+                            {
+                                //Terminal ainda não cadastrado
+                                listaTerminais.Add(terminalModel);
+                            }
+                            else
+                            {
+                                //Terminal cadastrado
 
-                            TerminalModel terminalAuxilar = listaTerminais.Where(x => x.EnderecoIp == ipTerminalConectado).Single();
-                            listaTerminais.Remove(terminalAuxilar);
-                            listaTerminais.Add(terminalModel);
+                                TerminalModel terminalAuxilar = listaTerminais.Where(x => x.EnderecoIp == ipTerminalConectado).Single();
+                                listaTerminais.Remove(terminalAuxilar);
+                                listaTerminais.Add(terminalModel);
+                            }
                         }
+
+                        // Only a terminal accepted in this pass gets its routines.
+                        Rotinas = new RotinasMicroterminal();
+                        Rotinas.IniciarRotinas(Microterminal, terminalModel);
                     }
                 }
                 catch (SocketException ex)
                 {
                     // 10004 (WSAEINTR) is raised when the listener is stopped while
-                    // AcceptTcpClient is waiting. The terminal list is then emptied.
+                    // AcceptTcpClient is waiting. The terminal list is then emptied and the
+                    // listener thread ends.
                     if (ex.ErrorCode == 10004)
                     {
-                        listaTerminais.Clear();
+                        lock (travaTerminais)
+                            listaTerminais.Clear();
                         Microterminal.Close();
+                        return;
                     }
                 }
                 catch (InvalidOperationException ex)
@@ -184,11 +197,6 @@ namespace Dravavan.TerminalConsultaServer.View
                 {
                     MessageBox.Show(ex.Message);
                 }
-
-                // Runs after every pass, whether or not an exception was caught, with whatever
-                // Microterminal and terminalModel hold at that moment.
-                Rotinas = new RotinasMicroterminal();
-                Rotinas.IniciarRotinas(Microterminal, terminalModel);
             }
         }
 
@@ -333,43 +341,46 @@ namespace Dravavan.TerminalConsultaServer.View
 
             // Remove terminais desconectados
             List<TerminalModel> listaAuxiliar = new List<TerminalModel>();
-            foreach (var x in listaTerminais)
+            lock (travaTerminais)
             {
-                bool flag = false;
-                try
+                foreach (var x in listaTerminais)
                 {
-                    // Connected only reflects the last socket operation, so a Poll check follows.
-                    if (x.Conexao != null && x.Conexao.Connected)
+                    bool flag = false;
+                    try
                     {
-                        Socket s = x.Conexao.Client;
-                        // With a zero timeout Poll returns at once. Readable with nothing
-                        // available means the peer has closed the connection.
-                        bool socketConnected = !(s.Poll(0, SelectMode.SelectRead) && s.Available == 0);
+                        // Connected only reflects the last socket operation, so a Poll check follows.
+                        if (x.Conexao != null && x.Conexao.Connected)
+                        {
+                            Socket s = x.Conexao.Client;
+                            // With a zero timeout Poll returns at once. Readable with nothing
+                            // available means the peer has closed the connection.
+                            bool socketConnected = !(s.Poll(0, SelectMode.SelectRead) && s.Available == 0);
 
-                        if (socketConnected)
-                        {
-                            flag = true;
-                        }
-                        else
-                        {
-                            x.Conexao.Close();
+                            if (socketConnected)
+                            {
+                                flag = true;
+                            }
+                            else
+                            {
+                                x.Conexao.Close();
+                            }
                         }
                     }
-                }
-                catch
-                {
-                    // Any error while probing counts the terminal as disconnected, and it is
-                    // dropped.
-                    flag = false;
-                }
+                    catch
+                    {
+                        // Any error while probing counts the terminal as disconnected, and it is
+                        // dropped.
+                        flag = false;
+                    }
 
-                if (flag)
-                {
-                    listaAuxiliar.Add(x);
+                    if (flag)
+                    {
+                        listaAuxiliar.Add(x);
+                    }
                 }
+                // The listener thread adds to this list only under the same lock.
+                listaTerminais = listaAuxiliar;
             }
-            // The listener thread adds to whichever list this field refers to at that moment.
-            listaTerminais = listaAuxiliar;
 
 
 
@@ -451,8 +462,11 @@ namespace Dravavan.TerminalConsultaServer.View
                 {
                     if (MessageBox.Show("Deseja realmente parar o serviços de comandas ?","Responda",MessageBoxButton.YesNo,MessageBoxImage.Question) == MessageBoxResult.Yes)
                     {
-                        // Stopping the listener first makes the blocked AcceptTcpClient throw. The
-                        // thread is aborted afterwards.
+                        // Every connected terminal is closed, then stopping the listener makes the
+                        // blocked AcceptTcpClient throw. The thread is aborted afterwards.
+                        lock (travaTerminais)
+                            foreach (TerminalModel terminal in listaTerminais)
+                                terminal.Conexao.Close();
                         this.Servidor.Stop();
                         this.Microterminal.Close();
                         ServidorThread.Abort();
@@ -542,6 +556,9 @@ namespace Dravavan.TerminalConsultaServer.View
             }
             else
             {
+                lock (travaTerminais)
+                    foreach (TerminalModel terminal in listaTerminais)
+                        terminal.Conexao.Close();
                 this.Servidor.Stop();
                 this.Microterminal.Close();
                 // The thread is null if the server was never started.
@@ -574,7 +591,10 @@ namespace Dravavan.TerminalConsultaServer.View
                     string retorno = new OperacaoComandaDao().LimparComanda(operacaoComanda);
 
                     // Exibe resultado
-                    MessageBox.Show($"Comanda limpa com sucesso.", "Resultado", MessageBoxButton.OK, MessageBoxImage.Information);
+                    if (retorno == string.Empty)
+                        MessageBox.Show($"Comanda limpa com sucesso.", "Resultado", MessageBoxButton.OK, MessageBoxImage.Information);
+                    else
+                        MessageBox.Show(retorno, "Erro", MessageBoxButton.OK, MessageBoxImage.Error);
                     // Reloads so the cleared tab's totals are shown.
                     PopularListViewComanda(); // Atualiza a listagem
                 }
