@@ -13,11 +13,11 @@ namespace Dravavan.TerminalConsultaServer.Dao
     /// </summary>
     public class ComandaDao
     {
-        private SQLiteConnector sqlServerConnector;
+        private SQLiteConnector sqLiteConnector;
 
         public ComandaDao()
         {
-            sqlServerConnector = new SQLiteConnector();
+            sqLiteConnector = new SQLiteConnector();
         }
 
         /// <summary>
@@ -45,12 +45,12 @@ descricao_comanda  LIKE '%' || @descricao || '%'
 
             try
             {
-                sqlServerConnector.LimparParametros();
-                sqlServerConnector.ComandoAdicionarParametro("@descricao", comanda.DescricaoComanda);
-                sqlServerConnector.ComandoAdicionarParametro("@numero", comanda.NumeroComanda);
+                sqLiteConnector.LimparParametros();
+                sqLiteConnector.ComandoAdicionarParametro("@descricao", comanda.DescricaoComanda);
+                sqLiteConnector.ComandoAdicionarParametro("@numero", comanda.NumeroComanda);
 
-                sqlServerConnector.OpenSqlConnection();
-                DataTable dt = sqlServerConnector.ExecutarConsulta(sql, CommandType.Text);
+                sqLiteConnector.OpenSqlConnection();
+                DataTable dt = sqLiteConnector.ExecutarConsulta(sql, CommandType.Text);
 
                 foreach (DataRow row in dt.Rows)
                 {
@@ -63,11 +63,11 @@ descricao_comanda  LIKE '%' || @descricao || '%'
                         Aberta = Convert.ToInt32(row["aberta"])
                     });
                 }
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
             }
             catch (Exception)
             {
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
                 throw;
             }
             return listaComanda;
@@ -84,34 +84,34 @@ descricao_comanda  LIKE '%' || @descricao || '%'
 
             try
             {
-                sqlServerConnector.OpenSqlConnection();
-                sqlServerConnector.BeginTran();
+                sqLiteConnector.OpenSqlConnection();
+                sqLiteConnector.BeginTran();
 
                 if (comanda.IdComanda == 0)
                 {
                     // 🔹 Verificar se já existe número de comanda
-                    sqlServerConnector.LimparParametros();
-                    sqlServerConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
+                    sqLiteConnector.LimparParametros();
+                    sqLiteConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
 
                     string sqlVerifica = "SELECT * FROM comanda WHERE numero_comanda = @numero_comanda";
-                    DataTable dtVerifica = sqlServerConnector.ExecutarConsulta(sqlVerifica, CommandType.Text);
+                    DataTable dtVerifica = sqLiteConnector.ExecutarConsulta(sqlVerifica, CommandType.Text);
 
                     // The transaction is rolled back before the early return, and the finally
                     // block still closes the connection.
                     if (dtVerifica.Rows.Count > 0)
                     {
                         retorno = "NUMERO DE COMANDA JÁ ESTÁ SENDO UTILIZADO";
-                        sqlServerConnector.RollbackTran();
+                        sqLiteConnector.RollbackTran();
                         return retorno;
                     }
 
                     // 🔹 Inserir comanda nova e obter o id gerado
-                    sqlServerConnector.LimparParametros();
-                    sqlServerConnector.ComandoAdicionarParametro("@descricao_comanda", comanda.DescricaoComanda);
-                    sqlServerConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
-                    sqlServerConnector.ComandoAdicionarParametro("@ativo", comanda.Ativo);
+                    sqLiteConnector.LimparParametros();
+                    sqLiteConnector.ComandoAdicionarParametro("@descricao_comanda", comanda.DescricaoComanda);
+                    sqLiteConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
+                    sqLiteConnector.ComandoAdicionarParametro("@ativo", comanda.Ativo);
                     // A new tab always starts closed (aberta = 0), whatever the model holds.
-                    sqlServerConnector.ComandoAdicionarParametro("@aberta", 0);
+                    sqLiteConnector.ComandoAdicionarParametro("@aberta", 0);
 
                     string sqlInsert = @"
                 INSERT INTO comanda (descricao_comanda, numero_comanda, ativo, aberta)
@@ -121,34 +121,34 @@ descricao_comanda  LIKE '%' || @descricao || '%'
 
                     // last_insert_rowid() runs in the same batch and on the same connection as the
                     // INSERT, so it yields this row's id, giving e.g. "ins_ok|42".
-                    string idComanda = sqlServerConnector.ExecutarComando(sqlInsert, CommandType.Text);
+                    string idComanda = sqLiteConnector.ExecutarComando(sqlInsert, CommandType.Text);
 
                     retorno = "ins_ok|" + idComanda;
                 }
                 else
                 {
                     // 🔹 Atualizar comanda existente
-                    sqlServerConnector.LimparParametros();
-                    sqlServerConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
-                    sqlServerConnector.ComandoAdicionarParametro("@id_comanda", comanda.IdComanda);
+                    sqLiteConnector.LimparParametros();
+                    sqLiteConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
+                    sqLiteConnector.ComandoAdicionarParametro("@id_comanda", comanda.IdComanda);
 
                     // Leaving out the tab's own id lets it keep its current number. Only another
                     // tab with the same number blocks the update.
                     string sqlVerifica = "SELECT * FROM comanda WHERE numero_comanda = @numero_comanda AND id_comanda <> @id_comanda";
-                    DataTable dtVerifica = sqlServerConnector.ExecutarConsulta(sqlVerifica, CommandType.Text);
+                    DataTable dtVerifica = sqLiteConnector.ExecutarConsulta(sqlVerifica, CommandType.Text);
 
                     if (dtVerifica.Rows.Count > 0)
                     {
                         retorno = "NUMERO DE COMANDA JÁ ESTÁ SENDO UTILIZADO";
-                        sqlServerConnector.RollbackTran();
+                        sqLiteConnector.RollbackTran();
                         return retorno;
                     }
 
-                    sqlServerConnector.LimparParametros();
-                    sqlServerConnector.ComandoAdicionarParametro("@descricao_comanda", comanda.DescricaoComanda);
-                    sqlServerConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
-                    sqlServerConnector.ComandoAdicionarParametro("@ativo", comanda.Ativo);
-                    sqlServerConnector.ComandoAdicionarParametro("@id_comanda", comanda.IdComanda);
+                    sqLiteConnector.LimparParametros();
+                    sqLiteConnector.ComandoAdicionarParametro("@descricao_comanda", comanda.DescricaoComanda);
+                    sqLiteConnector.ComandoAdicionarParametro("@numero_comanda", comanda.NumeroComanda);
+                    sqLiteConnector.ComandoAdicionarParametro("@ativo", comanda.Ativo);
+                    sqLiteConnector.ComandoAdicionarParametro("@id_comanda", comanda.IdComanda);
 
                     // aberta is not in the SET list, so the open or closed state stays as stored.
                     string sqlUpdate = @"
@@ -158,21 +158,21 @@ descricao_comanda  LIKE '%' || @descricao || '%'
                     ativo = @ativo
                 WHERE id_comanda = @id_comanda;";
 
-                    sqlServerConnector.ExecutarComando(sqlUpdate, CommandType.Text);
+                    sqLiteConnector.ExecutarComando(sqlUpdate, CommandType.Text);
 
                     retorno = $"upd_ok|{comanda.IdComanda}";
                 }
 
-                sqlServerConnector.CommitTran();
+                sqLiteConnector.CommitTran();
             }
             catch (Exception ex)
             {
-                sqlServerConnector.RollbackTran();
+                sqLiteConnector.RollbackTran();
                 retorno = "erro|" + ex.Message;
             }
             finally
             {
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
             }
 
             return retorno;
@@ -189,22 +189,22 @@ descricao_comanda  LIKE '%' || @descricao || '%'
 
             try
             {
-                sqlServerConnector.LimparParametros();
-                sqlServerConnector.ComandoAdicionarParametro("@id_produto", itemComanda.Produto.IdProduto);
-                sqlServerConnector.ComandoAdicionarParametro("@preco_venda", itemComanda.Produto.PrecoVenda);
-                sqlServerConnector.ComandoAdicionarParametro("@quantidade", itemComanda.Quantidade);
-                sqlServerConnector.ComandoAdicionarParametro("@cancelado", 0);
-                sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", comanda.IdOperacaoComanda);
-                sqlServerConnector.ComandoAdicionarParametro("@id_operador", itemComanda.Operador.IdOperador);
+                sqLiteConnector.LimparParametros();
+                sqLiteConnector.ComandoAdicionarParametro("@id_produto", itemComanda.Produto.IdProduto);
+                sqLiteConnector.ComandoAdicionarParametro("@preco_venda", itemComanda.Produto.PrecoVenda);
+                sqLiteConnector.ComandoAdicionarParametro("@quantidade", itemComanda.Quantidade);
+                sqLiteConnector.ComandoAdicionarParametro("@cancelado", 0);
+                sqLiteConnector.ComandoAdicionarParametro("@id_operacao_comanda", comanda.IdOperacaoComanda);
+                sqLiteConnector.ComandoAdicionarParametro("@id_operador", itemComanda.Operador.IdOperador);
 
-                sqlServerConnector.OpenSqlConnection();
-                retorno = sqlServerConnector.ExecutarComando("usp_item_comanda_manter", CommandType.StoredProcedure);
+                sqLiteConnector.OpenSqlConnection();
+                retorno = sqLiteConnector.ExecutarComando("usp_item_comanda_manter", CommandType.StoredProcedure);
 
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
             }
             catch (Exception)
             {
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
                 throw;
             }
 
@@ -239,11 +239,11 @@ descricao_comanda  LIKE '%' || @descricao || '%'
 
             try
             {
-                sqlServerConnector.LimparParametros();
-                sqlServerConnector.ComandoAdicionarParametro("@codigo", codigo);
+                sqLiteConnector.LimparParametros();
+                sqLiteConnector.ComandoAdicionarParametro("@codigo", codigo);
 
-                sqlServerConnector.OpenSqlConnection();
-                DataTable dt = sqlServerConnector.ExecutarConsulta(sql, CommandType.Text);
+                sqLiteConnector.OpenSqlConnection();
+                DataTable dt = sqLiteConnector.ExecutarConsulta(sql, CommandType.Text);
 
                 // Only the first row is read. If one barcode yields several rows, which comes
                 // first is not fixed, because the query has no ORDER BY.
@@ -264,11 +264,11 @@ descricao_comanda  LIKE '%' || @descricao || '%'
                     throw new Exception("PRODUTO NÃO ENCONTRADO.");
                 }
 
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
             }
             catch (Exception)
             {
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
                 throw;
             }
 
@@ -283,9 +283,9 @@ descricao_comanda  LIKE '%' || @descricao || '%'
         {
             try
             {
-                sqlServerConnector.LimparParametros();
-                sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", comanda.IdOperacaoComanda);
-                sqlServerConnector.OpenSqlConnection();
+                sqLiteConnector.LimparParametros();
+                sqLiteConnector.ComandoAdicionarParametro("@id_operacao_comanda", comanda.IdOperacaoComanda);
+                sqLiteConnector.OpenSqlConnection();
 
                 string sql = @"
         SELECT
@@ -306,7 +306,7 @@ descricao_comanda  LIKE '%' || @descricao || '%'
         ORDER BY
             t1.sequencia;";
 
-                DataTable dt = sqlServerConnector.ExecutarConsulta(sql, CommandType.Text);
+                DataTable dt = sqLiteConnector.ExecutarConsulta(sql, CommandType.Text);
                 foreach (DataRow row in dt.Rows)
                 {
                     var item = new ItemOperacaoComandaModel
@@ -330,11 +330,11 @@ descricao_comanda  LIKE '%' || @descricao || '%'
                     comanda.ListaItenComanda.Add(item);
                 }
 
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
             }
             catch (Exception)
             {
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
                 throw;
             }
 

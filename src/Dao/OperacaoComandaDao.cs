@@ -13,11 +13,11 @@ namespace Dravavan.TerminalConsultaServer.Dao
     /// </summary>
     public class OperacaoComandaDao
     {
-        private SQLiteConnector sqlServerConnector;
+        private SQLiteConnector sqLiteConnector;
 
         public OperacaoComandaDao()
         {
-            sqlServerConnector = new SQLiteConnector();
+            sqLiteConnector = new SQLiteConnector();
         }
 
         /// <summary>
@@ -31,23 +31,23 @@ namespace Dravavan.TerminalConsultaServer.Dao
 
             try
             {
-                sqlServerConnector.OpenSqlConnection();
-                sqlServerConnector.BeginTran();
+                sqLiteConnector.OpenSqlConnection();
+                sqLiteConnector.BeginTran();
 
                 if (operacao.IdOperacaoComanda == 0)
                 {
                     // 🔹 Verificar se já existe operação aberta para a comanda
-                    sqlServerConnector.LimparParametros();
-                    sqlServerConnector.ComandoAdicionarParametro("@id_comanda", operacao.Comanda.IdComanda);
+                    sqLiteConnector.LimparParametros();
+                    sqLiteConnector.ComandoAdicionarParametro("@id_comanda", operacao.Comanda.IdComanda);
                     // situacao = 1 marks an open session. A tab that already has one gets no
                     // second session from this method.
                     string queryVerifica = "SELECT id_operacao_comanda FROM operacao_comanda WHERE id_comanda = @id_comanda AND situacao = 1";
-                    DataTable dt = sqlServerConnector.ExecutarConsulta(queryVerifica, CommandType.Text);
+                    DataTable dt = sqLiteConnector.ExecutarConsulta(queryVerifica, CommandType.Text);
 
                     if (dt.Rows.Count > 0)
                     {
                         retorno.Mensagem = $"em_aberto|{dt.Rows[0]["id_operacao_comanda"]}";
-                        sqlServerConnector.RollbackTran();
+                        sqLiteConnector.RollbackTran();
                         var retornoAbertura = retorno.Mensagem.Split('|');
                         // The existing session's id is put on the model, so the caller can carry
                         // on with that session instead of opening another.
@@ -56,20 +56,20 @@ namespace Dravavan.TerminalConsultaServer.Dao
                     }
 
                     // 🔹 Inserir operação e retornar o último rowid
-                    sqlServerConnector.LimparParametros();
-                    sqlServerConnector.ComandoAdicionarParametro("@id_comanda", operacao.Comanda.IdComanda);
-                    sqlServerConnector.ComandoAdicionarParametro("@situacao", operacao.Situacao);
-                    sqlServerConnector.ComandoAdicionarParametro("@quantidade_item", operacao.QuantidadeItem);
-                    sqlServerConnector.ComandoAdicionarParametro("@id_operador_abertura", operacao.OperadorAbertura.IdOperador);
+                    sqLiteConnector.LimparParametros();
+                    sqLiteConnector.ComandoAdicionarParametro("@id_comanda", operacao.Comanda.IdComanda);
+                    sqLiteConnector.ComandoAdicionarParametro("@situacao", operacao.Situacao);
+                    sqLiteConnector.ComandoAdicionarParametro("@quantidade_item", operacao.QuantidadeItem);
+                    sqLiteConnector.ComandoAdicionarParametro("@id_operador_abertura", operacao.OperadorAbertura.IdOperador);
                     // Timestamps are stored as text in year-first "yyyy-MM-dd HH:mm:ss" form, so
                     // values in this form compare and sort in time order.
-                    sqlServerConnector.ComandoAdicionarParametro("@data_hora_abertura", operacao.DataHoraAbertura.ToString("yyyy-MM-dd HH:mm:ss"));
-                    sqlServerConnector.ComandoAdicionarParametro("@id_terminal", operacao.Terminal.IdTerminal);
-                    sqlServerConnector.ComandoAdicionarParametro("@data_hora_ultima_alteracao", operacao.DataHoraUltimaAlteracao.ToString("yyyy-MM-dd HH:mm:ss"));
-                    sqlServerConnector.ComandoAdicionarParametro("@id_operador_ultima_alteracao", operacao.OperadorUltimaAlteracao.IdOperador);
+                    sqLiteConnector.ComandoAdicionarParametro("@data_hora_abertura", operacao.DataHoraAbertura.ToString("yyyy-MM-dd HH:mm:ss"));
+                    sqLiteConnector.ComandoAdicionarParametro("@id_terminal", operacao.Terminal.IdTerminal);
+                    sqLiteConnector.ComandoAdicionarParametro("@data_hora_ultima_alteracao", operacao.DataHoraUltimaAlteracao.ToString("yyyy-MM-dd HH:mm:ss"));
+                    sqLiteConnector.ComandoAdicionarParametro("@id_operador_ultima_alteracao", operacao.OperadorUltimaAlteracao.IdOperador);
                     // A new session starts with a zero total; only item changes move it
                     // afterwards.
-                    sqlServerConnector.ComandoAdicionarParametro("@valor_total_operacao", 0);
+                    sqLiteConnector.ComandoAdicionarParametro("@valor_total_operacao", 0);
                     // Não incluir id_operacao_comanda no insert (AUTOINCREMENT). Usar last_insert_rowid().
                     string queryInsert = @"
                 INSERT INTO operacao_comanda 
@@ -81,7 +81,7 @@ namespace Dravavan.TerminalConsultaServer.Dao
 
                 SELECT last_insert_rowid();";
 
-                    var valor = sqlServerConnector.ExecutarComando(queryInsert, CommandType.Text);
+                    var valor = sqLiteConnector.ExecutarComando(queryInsert, CommandType.Text);
 
                     // Convert.ToInt32 throws if the returned value is not a number. The catch then
                     // rolls back and reports "erro|".
@@ -91,16 +91,16 @@ namespace Dravavan.TerminalConsultaServer.Dao
                 else
                 {
                     // 🔹 Atualizar operação existente
-                    sqlServerConnector.LimparParametros();
+                    sqLiteConnector.LimparParametros();
                     // The update leaves the tab, terminal, opening operator, opening time and
                     // total as stored. The closing time is always written, so an unset
                     // DataHoraFechamento is stored as DateTime.MinValue in the same text form.
-                    sqlServerConnector.ComandoAdicionarParametro("@situacao", operacao.Situacao);
-                    sqlServerConnector.ComandoAdicionarParametro("@quantidade_item", operacao.QuantidadeItem);
-                    sqlServerConnector.ComandoAdicionarParametro("@data_hora_ultima_alteracao", operacao.DataHoraUltimaAlteracao.ToString("yyyy-MM-dd HH:mm:ss"));
-                    sqlServerConnector.ComandoAdicionarParametro("@id_operador_ultima_alteracao", operacao.OperadorUltimaAlteracao.IdOperador);
-                    sqlServerConnector.ComandoAdicionarParametro("@data_hora_fechamento", operacao.DataHoraFechamento.ToString("yyyy-MM-dd HH:mm:ss"));
-                    sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", operacao.IdOperacaoComanda);
+                    sqLiteConnector.ComandoAdicionarParametro("@situacao", operacao.Situacao);
+                    sqLiteConnector.ComandoAdicionarParametro("@quantidade_item", operacao.QuantidadeItem);
+                    sqLiteConnector.ComandoAdicionarParametro("@data_hora_ultima_alteracao", operacao.DataHoraUltimaAlteracao.ToString("yyyy-MM-dd HH:mm:ss"));
+                    sqLiteConnector.ComandoAdicionarParametro("@id_operador_ultima_alteracao", operacao.OperadorUltimaAlteracao.IdOperador);
+                    sqLiteConnector.ComandoAdicionarParametro("@data_hora_fechamento", operacao.DataHoraFechamento.ToString("yyyy-MM-dd HH:mm:ss"));
+                    sqLiteConnector.ComandoAdicionarParametro("@id_operacao_comanda", operacao.IdOperacaoComanda);
 
                     string queryUpdate = @"
                 UPDATE operacao_comanda
@@ -111,15 +111,15 @@ namespace Dravavan.TerminalConsultaServer.Dao
                     data_hora_fechamento = @data_hora_fechamento
                 WHERE id_operacao_comanda = @id_operacao_comanda;";
 
-                    sqlServerConnector.ExecutarComando(queryUpdate, CommandType.Text);
+                    sqLiteConnector.ExecutarComando(queryUpdate, CommandType.Text);
                     retorno.Mensagem = $"upd_ok|{operacao.IdOperacaoComanda}";
                 }
 
-                sqlServerConnector.CommitTran();
+                sqLiteConnector.CommitTran();
             }
             catch (Exception ex)
             {
-                sqlServerConnector.RollbackTran();
+                sqLiteConnector.RollbackTran();
                 retorno.Mensagem = "erro|" + ex.Message;
             }
 
@@ -140,21 +140,21 @@ namespace Dravavan.TerminalConsultaServer.Dao
             {
                 try
                 {
-                    sqlServerConnector.OpenSqlConnection();
-                    sqlServerConnector.BeginTran();
+                    sqLiteConnector.OpenSqlConnection();
+                    sqLiteConnector.BeginTran();
 
                     var sql = string.Empty;
 
                     if (itemOperacaoComanda.IdItemOperacaoComanda == 0)
                     {
                         sql = "SELECT COUNT(*) FROM item_operacao_comanda WHERE id_operacao_comanda = @id_operacao_comanda";
-                        sqlServerConnector.LimparParametros();
-                        sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", itemOperacaoComanda.OperacaoComanda.IdOperacaoComanda);
-                        string idAuxiliar = sqlServerConnector.ExecutarComando(sql, CommandType.Text);
+                        sqLiteConnector.LimparParametros();
+                        sqLiteConnector.ComandoAdicionarParametro("@id_operacao_comanda", itemOperacaoComanda.OperacaoComanda.IdOperacaoComanda);
+                        string quantidadeItens = sqLiteConnector.ExecutarComando(sql, CommandType.Text);
                         // The sequence is the count of the session's items, cancelled ones
                         // included, plus one: with 3 rows the new item gets 4. An unparsable count
                         // gives 1.
-                        itemOperacaoComanda.Sequencia = (int.TryParse(idAuxiliar, out int idAux) ? idAux : 0) + 1;
+                        itemOperacaoComanda.Sequencia = (int.TryParse(quantidadeItens, out int quantidade) ? quantidade : 0) + 1;
 
                         // Não inserir id_item_operacao_comanda (AUTOINCREMENT). Usar last_insert_rowid().
                         sql = @"
@@ -166,22 +166,22 @@ namespace Dravavan.TerminalConsultaServer.Dao
                                 @quantidade, @preco_venda, @valor_total, 0, @id_terminal, @produto);
                             SELECT last_insert_rowid();";
 
-                        sqlServerConnector.LimparParametros();
-                        sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", itemOperacaoComanda.OperacaoComanda.IdOperacaoComanda);
-                        sqlServerConnector.ComandoAdicionarParametro("@id_produto", itemOperacaoComanda.Produto.IdProduto);
-                        sqlServerConnector.ComandoAdicionarParametro("@id_operador", itemOperacaoComanda.Operador.IdOperador);
-                        sqlServerConnector.ComandoAdicionarParametro("@sequencia", itemOperacaoComanda.Sequencia);
-                        sqlServerConnector.ComandoAdicionarParametro("@quantidade", itemOperacaoComanda.Quantidade);
-                        sqlServerConnector.ComandoAdicionarParametro("@preco_venda", itemOperacaoComanda.Produto.PrecoVenda);
+                        sqLiteConnector.LimparParametros();
+                        sqLiteConnector.ComandoAdicionarParametro("@id_operacao_comanda", itemOperacaoComanda.OperacaoComanda.IdOperacaoComanda);
+                        sqLiteConnector.ComandoAdicionarParametro("@id_produto", itemOperacaoComanda.Produto.IdProduto);
+                        sqLiteConnector.ComandoAdicionarParametro("@id_operador", itemOperacaoComanda.Operador.IdOperador);
+                        sqLiteConnector.ComandoAdicionarParametro("@sequencia", itemOperacaoComanda.Sequencia);
+                        sqLiteConnector.ComandoAdicionarParametro("@quantidade", itemOperacaoComanda.Quantidade);
+                        sqLiteConnector.ComandoAdicionarParametro("@preco_venda", itemOperacaoComanda.Produto.PrecoVenda);
                         // valor_total is stored as given and is not derived here from quantity and
                         // price. The caller must supply it, e.g. 2 × 7.50 = 15.00.
-                        sqlServerConnector.ComandoAdicionarParametro("@valor_total", itemOperacaoComanda.ValorTotal);
-                        sqlServerConnector.ComandoAdicionarParametro("@id_terminal", itemOperacaoComanda.Terminal.IdTerminal);
+                        sqLiteConnector.ComandoAdicionarParametro("@valor_total", itemOperacaoComanda.ValorTotal);
+                        sqLiteConnector.ComandoAdicionarParametro("@id_terminal", itemOperacaoComanda.Terminal.IdTerminal);
                         // The product name is copied into the item row, so later listings show the
                         // name as it was when the item was added.
-                        sqlServerConnector.ComandoAdicionarParametro("@produto", itemOperacaoComanda.Produto.NomeProduto);
+                        sqLiteConnector.ComandoAdicionarParametro("@produto", itemOperacaoComanda.Produto.NomeProduto);
 
-                        var valorRetorno = sqlServerConnector.ExecutarComando(sql, CommandType.Text);
+                        var valorRetorno = sqLiteConnector.ExecutarComando(sql, CommandType.Text);
                         itemOperacaoComanda.IdItemOperacaoComanda = int.TryParse(valorRetorno, out int valor) ? valor : 0;
                         retorno = $"ins_ok|{itemOperacaoComanda.IdItemOperacaoComanda}";
                     }
@@ -193,14 +193,14 @@ namespace Dravavan.TerminalConsultaServer.Dao
                             SET cancelado = @cancelado
                             WHERE id_operacao_comanda = @id_operacao_comanda AND id_item_comanda = @id_item_comanda;";
 
-                        sqlServerConnector.LimparParametros();
+                        sqLiteConnector.LimparParametros();
                         // Cancelado is bound as an integer. The recalculation below counts only
                         // rows with cancelado = 0.
-                        sqlServerConnector.ComandoAdicionarParametro("@cancelado", Convert.ToInt32(itemOperacaoComanda.Cancelado));
-                        sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", itemOperacaoComanda.OperacaoComanda.IdOperacaoComanda);
-                        sqlServerConnector.ComandoAdicionarParametro("@id_item_comanda", itemOperacaoComanda.IdItemOperacaoComanda);
+                        sqLiteConnector.ComandoAdicionarParametro("@cancelado", itemOperacaoComanda.Cancelado);
+                        sqLiteConnector.ComandoAdicionarParametro("@id_operacao_comanda", itemOperacaoComanda.OperacaoComanda.IdOperacaoComanda);
+                        sqLiteConnector.ComandoAdicionarParametro("@id_item_comanda", itemOperacaoComanda.IdItemOperacaoComanda);
 
-                        retorno = sqlServerConnector.ExecutarComando(sql, CommandType.Text);
+                        sqLiteConnector.ExecutarComando(sql, CommandType.Text);
                         retorno = $"upd_ok|{itemOperacaoComanda.IdItemOperacaoComanda}";
                     }
 
@@ -223,17 +223,17 @@ namespace Dravavan.TerminalConsultaServer.Dao
                     // Totals count only items with cancelado = 0. IFNULL makes an empty or fully
                     // cancelled session total 0 instead of NULL. Example: items of 10.00 and 5.50,
                     // with the second cancelled, give a total of 10.00 and a count of 1.
-                    sqlServerConnector.LimparParametros();
-                    sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", itemOperacaoComanda.OperacaoComanda.IdOperacaoComanda);
+                    sqLiteConnector.LimparParametros();
+                    sqLiteConnector.ComandoAdicionarParametro("@id_operacao_comanda", itemOperacaoComanda.OperacaoComanda.IdOperacaoComanda);
 
-                    sqlServerConnector.ExecutarComando(sqlAtualizaComanda, CommandType.Text);
+                    sqLiteConnector.ExecutarComando(sqlAtualizaComanda, CommandType.Text);
 
-                    sqlServerConnector.CommitTran();
+                    sqLiteConnector.CommitTran();
 
                 }
                 catch (Exception e)
                 {
-                    sqlServerConnector.RollbackTran();
+                    sqLiteConnector.RollbackTran();
                     retorno = e.Message;
                 }
             }
@@ -292,16 +292,16 @@ namespace Dravavan.TerminalConsultaServer.Dao
 
             try
             {
-                sqlServerConnector.LimparParametros();
-                sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", operacaoComanda.IdOperacaoComanda);
-                sqlServerConnector.ComandoAdicionarParametro("@id_comanda", operacaoComanda.Comanda.IdComanda);
-                sqlServerConnector.ComandoAdicionarParametro("@situacao", operacaoComanda.Situacao);
+                sqLiteConnector.LimparParametros();
+                sqLiteConnector.ComandoAdicionarParametro("@id_operacao_comanda", operacaoComanda.IdOperacaoComanda);
+                sqLiteConnector.ComandoAdicionarParametro("@id_comanda", operacaoComanda.Comanda.IdComanda);
+                sqLiteConnector.ComandoAdicionarParametro("@situacao", operacaoComanda.Situacao);
 
-                sqlServerConnector.OpenSqlConnection();
-                DataTable dt = sqlServerConnector.ExecutarConsulta(sql, CommandType.Text);
+                sqLiteConnector.OpenSqlConnection();
+                DataTable dt = sqLiteConnector.ExecutarConsulta(sql, CommandType.Text);
                 // The DataTable is fully filled at this point, so its rows are read after the
                 // connection is closed.
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
 
                 foreach (DataRow row in dt.Rows)
                 {
@@ -344,7 +344,7 @@ namespace Dravavan.TerminalConsultaServer.Dao
             }
             catch (Exception)
             {
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
                 throw;
             }
 
@@ -390,11 +390,11 @@ namespace Dravavan.TerminalConsultaServer.Dao
 
             try
             {
-                sqlServerConnector.LimparParametros();
-                sqlServerConnector.ComandoAdicionarParametro("@id_operacao_comanda", operacaoComanda.IdOperacaoComanda);
+                sqLiteConnector.LimparParametros();
+                sqLiteConnector.ComandoAdicionarParametro("@id_operacao_comanda", operacaoComanda.IdOperacaoComanda);
 
-                sqlServerConnector.OpenSqlConnection();
-                DataTable dt = sqlServerConnector.ExecutarConsulta(sql, CommandType.Text);
+                sqLiteConnector.OpenSqlConnection();
+                DataTable dt = sqLiteConnector.ExecutarConsulta(sql, CommandType.Text);
 
                 foreach (DataRow row in dt.Rows)
                 {
@@ -428,13 +428,13 @@ namespace Dravavan.TerminalConsultaServer.Dao
                     listaItemComanda.Add(itemComanda);
                 }
 
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
             }
             catch (Exception)
             {
                 // The connection is closed before rethrowing, so a failed read does not leave it
                 // open.
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CloseSqlConnection();
                 throw;
             }
 
@@ -449,21 +449,21 @@ namespace Dravavan.TerminalConsultaServer.Dao
             {
                 string sql = "DELETE FROM operacao_comanda WHERE id_operacao_comanda = @id_comanda";
 
-                sqlServerConnector.LimparParametros();
-                sqlServerConnector.ComandoAdicionarParametro("@id_comanda", operacaoComanda.IdOperacaoComanda);
+                sqLiteConnector.LimparParametros();
+                sqLiteConnector.ComandoAdicionarParametro("@id_comanda", operacaoComanda.IdOperacaoComanda);
 
-                sqlServerConnector.OpenSqlConnection();
-                sqlServerConnector.BeginTran();
+                sqLiteConnector.OpenSqlConnection();
+                sqLiteConnector.BeginTran();
 
-                sqlServerConnector.ExecutarComando(sql, CommandType.Text);
+                sqLiteConnector.ExecutarComando(sql, CommandType.Text);
 
-                sqlServerConnector.CommitTran();
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.CommitTran();
+                sqLiteConnector.CloseSqlConnection();
             }
             catch (Exception e)
             {
-                sqlServerConnector.RollbackTran();
-                sqlServerConnector.CloseSqlConnection();
+                sqLiteConnector.RollbackTran();
+                sqLiteConnector.CloseSqlConnection();
                 mensagemRetorno = $"Erro ao limpar comanda: {e.Message}";
             }
 
