@@ -19,7 +19,7 @@ namespace Dravavan.TerminalConsultaServer.Bus
         public Thread MicroThread;
         public Boolean Status = false;
         public TcpClient Microterminal = new TcpClient();
-        public int IDM = 0;
+        public int IdTerminal = 0;
         public Window frm;
         public ListBox lstCom;
         public byte[] bytes = new byte[1024];
@@ -50,7 +50,7 @@ namespace Dravavan.TerminalConsultaServer.Bus
         private int IDC = 0;
         private int IDP = 0;
         private int ITE = 0;
-        private int COM = 0;
+        private int NumeroComanda = 0;
 
         /// <summary>
         /// Stores the connection and terminal settings, then starts the receive loop on its own
@@ -60,7 +60,7 @@ namespace Dravavan.TerminalConsultaServer.Bus
         {
             Microterminal = rMicroterminal;
             Terminal = terminal;
-            IDM = terminal.IdTerminal;
+            IdTerminal = terminal.IdTerminal;
             MicroThread = new Thread(new ThreadStart(ServerReceive));
             MicroThread.Start();
         }
@@ -131,8 +131,7 @@ namespace Dravavan.TerminalConsultaServer.Bus
             try
             {
                 NetworkStream clientStream = Microterminal.GetStream();
-                byte[] outStream = new Byte[0];
-                outStream = Encoding.ASCII.GetBytes(sTx);
+                byte[] outStream = Encoding.ASCII.GetBytes(sTx);
                 clientStream.Write(outStream, 0, outStream.Length);
                 clientStream.Flush();
             }
@@ -159,9 +158,9 @@ namespace Dravavan.TerminalConsultaServer.Bus
             msg = (new string(' ', iLength) + sMsg);
             ServerSend(msg);
         }
-        public void ServerCompareRotina(int sRotina)
+        public void ServerCompareRotina(int rotina)
         {
-            switch (sRotina)
+            switch (rotina)
             {
                 // Prompt states (0, 3, 5, 7) clear the input, draw the prompt and move to the
                 // matching input state, then wait for keys.
@@ -299,9 +298,9 @@ namespace Dravavan.TerminalConsultaServer.Bus
                     Rotina = 4;
                     break;
                 case 4:
-                    if (rx == '\r'.ToString() || rx.Length > 1)
+                    if (rx == "\r" || rx.Length > 1)
                     {
-                        dados.Replace('\r'.ToString(), "");
+                        dados.Replace("\r", "");
                         // Blank or "0" at the tab prompt logs the operator out and returns to the
                         // operator prompt.
                         if (!string.IsNullOrWhiteSpace(dados) && dados != "0")
@@ -309,7 +308,7 @@ namespace Dravavan.TerminalConsultaServer.Bus
                             // The number is only checked for being numeric. The lookup below uses
                             // the typed text and compares it exactly with the trimmed
                             // NumeroComanda, so "007" and "7" differ.
-                            if (!int.TryParse(dados, out COM))
+                            if (!int.TryParse(dados, out NumeroComanda))
                             {
                                 ServerSend(cmd.ApagaTela());
                                 ServerCentralizeSendMsg("COMANDA INVALIDA");
@@ -374,7 +373,7 @@ namespace Dravavan.TerminalConsultaServer.Bus
                     rx = "";
                     dados = "";
                     ServerSend(cmd.PosicionaCursorLLCC(2, 1));
-                    ServerSend(string.Format("PRODUTO: ", Comanda.NumeroComanda.Trim())); // Aguardando informações do produto
+                    ServerSend("PRODUTO: "); // Aguardando informações do produto
                     Rotina = 6;
                     break;
                 case 6:
@@ -393,7 +392,7 @@ namespace Dravavan.TerminalConsultaServer.Bus
                         ServerSend(cmd.PosicionaCursorLLCC(2, 1));
                         // The total is read back through the DAO rather than summed from the items
                         // entered here.
-                        ServerSend(string.Format("TOTAL R$ {0}", (TotalOperacaoComanda.ValorTotal).ToString("N2")));
+                        ServerSend(string.Format("TOTAL R$ {0}", TotalOperacaoComanda.ValorTotal.ToString("N2")));
                         Thread.Sleep(1000);
                         ServerSend(cmd.ApagaTela());
                         ServerCompareRotina(0);
@@ -617,7 +616,7 @@ namespace Dravavan.TerminalConsultaServer.Bus
 
                             OperacaoComandaDao dItem = new OperacaoComandaDao();
                             string[] resultado = dItem.ItemOperacaoComandaManter(item).Split('|');
-                            if (resultado[0].ToString() == "ins_ok")
+                            if (resultado[0] == "ins_ok")
                             {
                                 ServerSend(cmd.ApagaTela());
                                 ServerSend("PRODUTO LANCADO");
@@ -659,7 +658,7 @@ namespace Dravavan.TerminalConsultaServer.Bus
                     // Enter re-runs state 6 with the buffer still holding the product code (plus
                     // the Enter appended earlier, which state 6 strips), so the same product is
                     // weighed again. '0' moves to typed quantity.
-                    char rxCaracter = Convert.ToChar(rx.Substring(0, rx.Length)[0]);
+                    char rxCaracter = rx[0];
                     switch (rxCaracter)
                     {
                         case '\r':
@@ -706,44 +705,10 @@ namespace Dravavan.TerminalConsultaServer.Bus
         {
             try
             {
-                string AscII = string.Empty;
-                char caracter = Convert.ToChar(sRx.Substring(0, sRx.Length)[0]);
-                switch (caracter)
-                {
-                    case '\x0001': AscII = caracter.ToString(); break;
-                    case '\x0002': AscII = caracter.ToString(); break;
-                    case '\x0003': AscII = caracter.ToString(); break;
-                    case '\x0004': AscII = caracter.ToString(); break;
-                    case '\x0005': AscII = caracter.ToString(); break;
-                    case '\x0006': AscII = caracter.ToString(); break;
-                    case '\x0007': AscII = caracter.ToString(); break;
-                    case '\x0008': AscII = caracter.ToString(); break;
-                    case '\x0009': AscII = caracter.ToString(); break;
-                    case '\x000A': AscII = caracter.ToString(); break;
-                    case '\x000B': AscII = caracter.ToString(); break;
-                    case '\x000C': AscII = caracter.ToString(); break;
-                    case '\x000D': AscII = caracter.ToString(); break; // ENTER
-                    case '\x000E': AscII = caracter.ToString(); break;
-                    case '\x000F': AscII = caracter.ToString(); break;
-                    case '\x0010': AscII = caracter.ToString(); break;
-                    case '\x0011': AscII = caracter.ToString(); break;
-                    case '\x0012': AscII = caracter.ToString(); break;
-                    case '\x0013': AscII = caracter.ToString(); break;
-                    case '\x0014': AscII = caracter.ToString(); break;
-                    case '\x0015': AscII = caracter.ToString(); break;
-                    case '\x0016': AscII = caracter.ToString(); break;
-                    case '\x0017': AscII = caracter.ToString(); break;
-                    case '\x0018': AscII = caracter.ToString(); break;
-                    case '\x0019': AscII = caracter.ToString(); break;
-                    case '?': AscII = caracter.ToString(); break;
-                }
-
                 // A "??" chunk is blanked here, so it neither counts as a scale reading nor adds
                 // to the buffer. sRx still holds it below, but '?' matches no key.
                 if (rx == "??")
                     rx = "";
-
-                Int32 iLenght = rx.Length;
 
                 // Keys that arrive together in one read are handled one at a time.
                 if (rx.Length > 1 && rx[0] != '\x0002')
@@ -771,7 +736,7 @@ namespace Dravavan.TerminalConsultaServer.Bus
                     return;
                 }
 
-                switch (Convert.ToChar(sRx.Substring(0, sRx.Length)[0]))
+                switch (sRx[0])
                 {
                     case '\r':
                         // Enter dispatches the current state before the Enter itself is appended
