@@ -153,7 +153,7 @@ namespace Dravavan.TerminalConsultaServer.View
         }
         private void buttonEdit_Click(object sender, RoutedEventArgs e)
         {
-            Button botao = (Button)sender as Button;
+            Button botao = (Button)sender;
             Grid grid = botao.Parent as Grid;
             comanda = (grid.DataContext as ComandaModel);
 
@@ -168,7 +168,7 @@ namespace Dravavan.TerminalConsultaServer.View
         }
         private void buttonDelete_Click(object sender, RoutedEventArgs e)
         {
-            Button botao = (Button)sender as Button;
+            Button botao = (Button)sender;
             Grid grid = botao.Parent as Grid;
             comanda = (grid.DataContext as ComandaModel);
             string[] resultado = new string[0];

@@ -169,7 +169,7 @@ namespace Dravavan.TerminalConsultaServer.View
         }
         private void buttonEdit_Click(object sender, RoutedEventArgs e)
         {
-            Button botao = (Button)sender as Button;
+            Button botao = (Button)sender;
             Grid grid = botao.Parent as Grid;
             operador = (grid.DataContext as OperadorModel);
 
@@ -186,7 +186,7 @@ namespace Dravavan.TerminalConsultaServer.View
         }
         private void buttonDelete_Click(object sender, RoutedEventArgs e)
         {
-            Button botao = (Button)sender as Button;
+            Button botao = (Button)sender;
             Grid grid = botao.Parent as Grid;
             operador = (grid.DataContext as OperadorModel);
             string[] resultado = new string[0];

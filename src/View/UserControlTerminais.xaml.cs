@@ -115,20 +115,20 @@ namespace Dravavan.TerminalConsultaServer.View
                         break;
 
                     case "upd_ok":
-                        string str = string.Empty;
+                        string mensagem = string.Empty;
                         // "inativa" in the second field adds a note that the terminal is inactive.
                         if (RetornoIUD[1] == "inativa")
                         {
-                            str = string.Format("Terminal atualizado com sucesso !" +
+                            mensagem = string.Format("Terminal atualizado com sucesso !" +
                                 "\n\nObs: o Terminal {0} está inativo e não será possivel a utilização dos terminais.",
                                 terminal.Descricao);
                         }
                         else
                         {
-                            str = "Terminal atualizado com sucesso !";
+                            mensagem = "Terminal atualizado com sucesso !";
                         }
 
-                        SnackbarFive.MessageQueue.Enqueue(str);
+                        SnackbarFive.MessageQueue.Enqueue(mensagem);
                         SnackbarFive.IsActive = true;
 
 

@@ -53,7 +53,7 @@ namespace Dravavan.TerminalConsultaServer.View
         /// <summary>
         /// Counts accepted connections since the server was started and is reset to 0 on stop.
         /// </summary>
-        long Id;
+        long ConexoesAceitas;
         /// <summary>
         /// Both the listener thread and the timer tick on the UI thread read and write this list,
         /// under travaTerminais. The tick replaces the list instance rather than editing it.
@@ -100,7 +100,6 @@ namespace Dravavan.TerminalConsultaServer.View
         /// </summary>
         private void ServerConnectionRequest()
         {
-            DpopularListViewTerminais dpopularViewTerminais = popularListViewTerminais;
             DManipulaButtonIniciaServidor manipulaButton = ManipulaButtonServico;
             // Runs until the listener is stopped, or the thread is aborted by stop or window close.
             while (true)
@@ -123,17 +122,17 @@ namespace Dravavan.TerminalConsultaServer.View
                     string ipTerminalConectado = string.Empty;
                     if (clientEndPoint != null)
                     {
-                        Id += 1;
+                        ConexoesAceitas += 1;
                         ipTerminalConectado = clientEndPoint.Address.ToString();
                         TerminalDao terminalDao = new TerminalDao();
                         // The DAO is filtered by IP, and the result is matched again on the exact
                         // address below.
-                        var listTerminalAuxiliar = terminalDao.TerminalGetLista(new TerminalModel { EnderecoIp = ipTerminalConectado });
-                        if (listTerminalAuxiliar.Where(x => x.EnderecoIp == ipTerminalConectado).Any())
+                        var terminaisCadastrados = terminalDao.TerminalGetLista(new TerminalModel { EnderecoIp = ipTerminalConectado });
+                        if (terminaisCadastrados.Where(x => x.EnderecoIp == ipTerminalConectado).Any())
                         {
                             // Single throws if more than one registered row has this IP, and the
                             // catch below shows that message.
-                            terminalModel = listTerminalAuxiliar.Where(x => x.EnderecoIp == ipTerminalConectado).Single();
+                            terminalModel = terminaisCadastrados.Where(x => x.EnderecoIp == ipTerminalConectado).Single();
                         }
                         else
                         {
@@ -165,8 +164,8 @@ namespace Dravavan.TerminalConsultaServer.View
                             {
                                 //Terminal cadastrado
 
-                                TerminalModel terminalAuxilar = listaTerminais.Where(x => x.EnderecoIp == ipTerminalConectado).Single();
-                                listaTerminais.Remove(terminalAuxilar);
+                                TerminalModel terminalAnterior = listaTerminais.Where(x => x.EnderecoIp == ipTerminalConectado).Single();
+                                listaTerminais.Remove(terminalAnterior);
                                 listaTerminais.Add(terminalModel);
                             }
                         }
@@ -227,7 +226,6 @@ namespace Dravavan.TerminalConsultaServer.View
         {
             try
             {
-                OperacaoComandaModel operacaoComandaModel = new OperacaoComandaModel();
                 OperacaoComandaDao operacaoComandaDao = new OperacaoComandaDao();
                 // A default model is passed as the filter, and OperacaoComandaDao decides what it
                 // selects.
@@ -290,11 +288,6 @@ namespace Dravavan.TerminalConsultaServer.View
                 Rotinas = new RotinasMicroterminal();
                 listaTerminais = new List<TerminalModel>();
 
-
-
-                Rotinas = new RotinasMicroterminal();
-                listaTerminais = new List<TerminalModel>();
-
                 // An unparsable IPServer setting throws here, and the catch then leaves Servidor,
                 // Microterminal and the timer unset.
                 IpServidor = IPAddress.Parse(Properties.Settings.Default.IPServer);
@@ -340,12 +333,12 @@ namespace Dravavan.TerminalConsultaServer.View
             dispatcherTimer.Stop();
 
             // Remove terminais desconectados
-            List<TerminalModel> listaAuxiliar = new List<TerminalModel>();
+            List<TerminalModel> terminaisConectados = new List<TerminalModel>();
             lock (travaTerminais)
             {
                 foreach (var x in listaTerminais)
                 {
-                    bool flag = false;
+                    bool conectado = false;
                     try
                     {
                         // Connected only reflects the last socket operation, so a Poll check follows.
@@ -358,7 +351,7 @@ namespace Dravavan.TerminalConsultaServer.View
 
                             if (socketConnected)
                             {
-                                flag = true;
+                                conectado = true;
                             }
                             else
                             {
@@ -370,16 +363,16 @@ namespace Dravavan.TerminalConsultaServer.View
                     {
                         // Any error while probing counts the terminal as disconnected, and it is
                         // dropped.
-                        flag = false;
+                        conectado = false;
                     }
 
-                    if (flag)
+                    if (conectado)
                     {
-                        listaAuxiliar.Add(x);
+                        terminaisConectados.Add(x);
                     }
                 }
                 // The listener thread adds to this list only under the same lock.
-                listaTerminais = listaAuxiliar;
+                listaTerminais = terminaisConectados;
             }
 
 
@@ -477,7 +470,7 @@ namespace Dravavan.TerminalConsultaServer.View
                         popularListViewTerminais();
                         
                         StatusServidor = 0;
-                        Id = 0;
+                        ConexoesAceitas = 0;
 
                         ManipulaButtonServico();
                         MessageBox.Show("ATENÇÃO!\nO SERVIÇO DE COMANDAS FOI PARADO\n\n\nSerá necessário reiniciar todos os Microterminais.", "Aviso", MessageBoxButton.OK, MessageBoxImage.Exclamation);
