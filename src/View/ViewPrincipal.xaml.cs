@@ -177,10 +177,10 @@ namespace Dravavan.TerminalConsultaServer.View
                 }
                 catch (SocketException ex)
                 {
-                    // 10004 (WSAEINTR) is raised when the listener is stopped while
+                    // Interrupted (WSAEINTR) is raised when the listener is stopped while
                     // AcceptTcpClient is waiting. The terminal list is then emptied and the
                     // listener thread ends.
-                    if (ex.ErrorCode == 10004)
+                    if (ex.SocketErrorCode == SocketError.Interrupted)
                     {
                         lock (travaTerminais)
                             listaTerminais.Clear();
