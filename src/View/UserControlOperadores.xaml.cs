@@ -52,7 +52,7 @@ namespace Dravavan.TerminalConsultaServer.View
                 textBoxNomeOperador.Focus();
             }
         }
-        private void CarregarListaOperadore()
+        private void CarregarListaOperadores()
         {
             try
             {
@@ -92,7 +92,7 @@ namespace Dravavan.TerminalConsultaServer.View
                         SnackbarFive.IsActive = true;
                         AlternarTela(1);
                         LimparTela();
-                        CarregarListaOperadore();
+                        CarregarListaOperadores();
                         break;
                     case "upd_ok":
                         string mensagem = string.Empty;
@@ -107,14 +107,14 @@ namespace Dravavan.TerminalConsultaServer.View
                         SnackbarFive.IsActive = true;
                         AlternarTela(1);
                         LimparTela();
-                        CarregarListaOperadore();
+                        CarregarListaOperadores();
                         break;
                     case "del_ok":
                         SnackbarFive.MessageQueue.Enqueue("Operador inativado com sucesso !");
                         SnackbarFive.IsActive = true;
                         AlternarTela(1);
                         LimparTela();
-                        CarregarListaOperadore();
+                        CarregarListaOperadores();
                         break;
                     default:
                         throw new Exception(string.Format("Erro ao gravar operador !\n{0}",resultado[0]));
@@ -164,7 +164,7 @@ namespace Dravavan.TerminalConsultaServer.View
                     operador.IdOperador = 0;
                 }
 
-                CarregarListaOperadore();
+                CarregarListaOperadores();
             }
         }
         private void buttonEdit_Click(object sender, RoutedEventArgs e)
@@ -174,7 +174,7 @@ namespace Dravavan.TerminalConsultaServer.View
             operador = (grid.DataContext as OperadorModel);
 
             textBoxNomeOperador.Text = operador.NomeOperador;
-            TextblockCodigoOperador.Text = string.Format("Código do operador: {0}",operador.IdOperador.ToString());
+            TextblockCodigoOperador.Text = string.Format("Código do operador: {0}",operador.IdOperador);
 
             if (operador.Ativo == 0)
                 CheckBoxInativo.IsChecked = true;
@@ -200,7 +200,7 @@ namespace Dravavan.TerminalConsultaServer.View
                     if (resultado[0] == "upd_ok")
                     {
                         LimparTela();
-                        CarregarListaOperadore();                       
+                        CarregarListaOperadores();                       
                         SnackbarFive.MessageQueue.Enqueue("Operador inativado com sucesso !");
                         SnackbarFive.IsActive = true;
                     }
@@ -215,7 +215,7 @@ namespace Dravavan.TerminalConsultaServer.View
         }
         private void buttonRefresh_Click(object sender, RoutedEventArgs e)
         {
-            CarregarListaOperadore();
+            CarregarListaOperadores();
         }
         private void buttonSalvar_Click(object sender, RoutedEventArgs e)
         {
@@ -236,7 +236,7 @@ namespace Dravavan.TerminalConsultaServer.View
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            CarregarListaOperadore();
+            CarregarListaOperadores();
         }
 
         private void PasswordBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
